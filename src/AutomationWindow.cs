@@ -699,7 +699,7 @@ namespace DesignGrabberDocker
                     List<int> gone;
                     CorelHost.SetTexts(app, back, chkAll.IsChecked == true, out gone);
                 }
-                catch { }
+                catch (Exception e) { ConfirmDialog.Info("Restore failed", "The document keeps the last row's text: " + e.Message); }
                 working = false;
                 RefreshObjects();
             }

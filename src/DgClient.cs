@@ -541,14 +541,20 @@ namespace DesignGrabberDocker
                 throw new DGError("The server returned an empty result.", 0, false, 0, false);
             var candidate = dataUrl.Trim();
             byte[] fileBytes;
-            // http(s) URLs and root-relative paths are downloaded through the shared client with
-            // no per-call timeout; root-relative ones are resolved against BaseUrl.
+            // http(s) URLs and root-relative paths are downloaded through the shared client within
+            // 60 seconds, body included; root-relative ones are resolved against BaseUrl.
             if (candidate.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                 || candidate.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                 || candidate.StartsWith("/"))
             {
                 var url = candidate.StartsWith("/") ? BaseUrl + candidate : candidate;
-                fileBytes = await http.GetByteArrayAsync(url);
+                using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                {
+                    HttpResponseMessage resp;
+                    try { resp = await http.GetAsync(url, cts.Token); }
+                    catch (TaskCanceledException) { throw new DGError("The result download timed out.", 0, false, 0, false); }
+                    fileBytes = await resp.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
+                }
             }
             else
             {

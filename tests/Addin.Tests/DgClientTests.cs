@@ -154,6 +154,28 @@ namespace Addin.Tests
         }
 
         [Fact]
+        public void SaveResult_gives_up_on_a_download_that_stalls()
+        {
+            var stall = new TcpListener(IPAddress.Loopback, 0);
+            stall.Start();
+            try
+            {
+                // Headers and part of the body are sent, then nothing more.
+                stall.AcceptTcpClientAsync().ContinueWith(t =>
+                {
+                    var stream = t.Result.GetStream();
+                    stream.Read(new byte[4096], 0, 4096);
+                    var head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\nabc");
+                    stream.Write(head, 0, head.Length);
+                });
+                var save = client.SaveResult("http://127.0.0.1:" + ((IPEndPoint)stall.LocalEndpoint).Port + "/r.png", Path.Combine(dir, "r.png"));
+                Assert.True(((IAsyncResult)save).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(90)), "SaveResult still waiting");
+                Assert.IsType<DGError>(save.Exception.InnerException);
+            }
+            finally { stall.Stop(); }
+        }
+
+        [Fact]
         public void Json_reads_and_writes_a_body_over_two_megabytes()
         {
             string image = new string('A', 3 * 1024 * 1024);
