@@ -199,7 +199,7 @@ namespace DesignGrabberDocker
         {
             if (string.IsNullOrEmpty(Token))
                 throw new DGError("Not signed in.", 0, false, 0, false);
-            var sync = await Get("/api/user/sync", MaxConsecutiveFailures);
+            var sync = await Get("/api/user/sync");
             var user = Json.Get(sync, "user");
             // A missing or empty user object is treated as an expired session, even when the
             // response was a success.
