@@ -1,8 +1,3 @@
-using System.IO;
-using System.Windows;
-using System.Windows.Interop;
-using System.Web.Script.Serialization;
-
 namespace DesignGrabberDocker {
     /// <summary>
     /// Left/Top/Width/Height are doubles apart from the pixel sizes WidthPx and HeightPx.
